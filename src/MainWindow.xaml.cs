@@ -53,14 +53,15 @@ public partial class MainWindow : Window
             using LocalPrintServer server = new();
 
             // Read once per rebuild so that each card's highlight and the status line agree.
-            PrintQueue defaultPrinter = LocalPrintServer.GetDefaultPrintQueue();
+            using PrintQueue defaultPrinter = LocalPrintServer.GetDefaultPrintQueue();
             string currentFullName = defaultPrinter.FullName;
             var config = Services.ConfigService.Load();
 
             // Queues without saved settings are shown and sorted after configured ones (order
             // 999), then by name. For example, saved orders 2 and 1 plus one unknown queue give:
             // order 1, order 2, unknown.
-            var impresoras = server.GetPrintQueues()
+            using PrintQueueCollection colas = server.GetPrintQueues();
+            var impresoras = colas
                 .OrderBy(p => p.Name)
                 .ToList()
                 .Where( impresora =>
@@ -117,6 +118,12 @@ public partial class MainWindow : Window
                     esPredeterminada );
 
                 PrinterPanel.Children.Add( card );
+            }
+
+            // The cards keep only names, so every queue, hidden ones too, releases its handle here.
+            foreach ( PrintQueue cola in colas )
+            {
+                cola.Dispose();
             }
 
             // Any failure, such as the spooler not running, shows the message here instead of

@@ -273,6 +273,9 @@ namespace SelectorImpresoras
                 // If two queues share a FullName, the later card's editor replaces the earlier one
                 // here.
                 printerEditors[impresora.FullName] = editor;
+
+                // The card keeps only names, so the queue's handle is released here.
+                impresora.Dispose();
             }
         }
 
