@@ -76,7 +76,7 @@ EmptyText.Visibility = Visibility.Collapsed;
             string nombreArchivo = Path.GetFileName( archivo );
             // Tag holds only the file name, which is what gets saved, so the picture resolves
             // against the folder at run time.
-            var border = new Button
+            var button = new Button
             {
                 Width = 160,
                 Height = 175,
@@ -92,12 +92,12 @@ EmptyText.Visibility = Visibility.Collapsed;
             // "hp.png".
             if ( string.Equals( nombreArchivo, currentImage, StringComparison.OrdinalIgnoreCase ) )
             {
-                border.BorderBrush = new SolidColorBrush(
+                button.BorderBrush = new SolidColorBrush(
                     System.Windows.Media.Color.FromRgb( 37, 99, 235 ) );
             }
             else
             {
-                border.BorderBrush = new SolidColorBrush(
+                button.BorderBrush = new SolidColorBrush(
                     System.Windows.Media.Color.FromRgb( 220, 224, 230 ) );
             }
 
@@ -124,11 +124,11 @@ EmptyText.Visibility = Visibility.Collapsed;
             panel.Children.Add( img );
             panel.Children.Add( text );
 
-            border.Content = panel;
+            button.Content = panel;
 
-            border.Click += Caricatura_Click;
+            button.Click += Caricatura_Click;
 
-            ImagesPanel.Children.Add( border );
+            ImagesPanel.Children.Add( button );
         }
     }
     /// <summary>
