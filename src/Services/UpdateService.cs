@@ -24,9 +24,7 @@ namespace SelectorImpresoras.Services
                     return null;
                 }
 
-                var update = await manager.CheckForUpdatesAsync();
-
-                return update;
+                return await manager.CheckForUpdatesAsync();
             }
             catch
             {
